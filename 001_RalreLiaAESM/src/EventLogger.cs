@@ -42,6 +42,8 @@ namespace RalreLia.AE.SM
         }
         public static void WriteToEventLog(string strMessage, EventLogEntryType Type)
         {
+            if (CreateEventLog())
+                m_eventlog.WriteEntry(strMessage, Type);
         }
 
     }

@@ -74,7 +74,7 @@ namespace RalreLia.AE.SM.Modules
         /// This methods clones a copy of SAMSecureMessagingModule
         /// </summary>
         /// <returns>SAMSecureMessagingModule</returns>
-        public SAMSecureMessagingModule CloneModule()
+        public override SecureMessagingModuleInterface CloneModule()
         {
             // The copy is built with the parameterless constructor and then filled field by field
             // from this instance.
