@@ -281,10 +281,11 @@ secret = secret-3
         {
             string setting = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE") ?? "";
             Assert.StartsWith("local:", setting);
+            DateTime start = DateTime.UtcNow.AddSeconds(-1);
             long context = Module(3, null).OpenContext();
 
             string entry = "context returned from module 3 is :" + context;
-            Assert.Contains(Directory.GetFiles(setting.Substring(6), "*", SearchOption.AllDirectories), file => File.ReadAllText(file).Contains(entry));
+            Assert.Contains(Directory.GetFiles(setting.Substring(6), "*", SearchOption.AllDirectories), file => File.GetLastWriteTimeUtc(file) >= start && File.ReadAllText(file).Contains(entry));
         }
     }
 }
