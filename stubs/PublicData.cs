@@ -75,8 +75,8 @@ namespace RalreLia.AE.PublicData
                 data.PassportIssueDate = Date("passport_issue_date");
                 data.PassportExpiryDate = Date("passport_expiry_date");
             }
-            byte[] signature = VirtualReaders.ReadFile(VirtualReaders.Get(entry, "signature"));
-            if (readSignatureImage && signature != null) data.HolderSignatureImage = Image.FromStream(new MemoryStream(signature));
+            byte[] signature = readSignatureImage ? VirtualReaders.ReadFile(VirtualReaders.Get(entry, "signature")) : null;
+            if (signature != null) data.HolderSignatureImage = Image.FromStream(new MemoryStream(signature));
             return data;
         }
 

@@ -52,7 +52,11 @@ namespace RalreLia.AE.SM.Common
         /// <summary>The module's secret while it answers and, when it has a password, after SM_Init.</summary>
         static string Secret(uint smId)
         {
-            var entry = Module(smId);
+            return Secret(smId, Module(smId));
+        }
+
+        static string Secret(uint smId, Dictionary<string, string> entry)
+        {
             if (entry == null) return null;
             lock (initialised)
             {
@@ -141,8 +145,9 @@ namespace RalreLia.AE.SM.Common
         /// <summary>A new context number; -1 before SM_Init; MiddlewareException when the module does not answer.</summary>
         public static long SM_OpenContext(uint SM_ID)
         {
-            if (Module(SM_ID) == null) throw new MiddlewareException(ErrorCodes.E_SM_OPENCONTEXT);
-            if (Secret(SM_ID) == null) return -1;
+            var entry = Module(SM_ID);
+            if (entry == null) throw new MiddlewareException(ErrorCodes.E_SM_OPENCONTEXT);
+            if (Secret(SM_ID, entry) == null) return -1;
             lock (openContexts)
             {
                 openContexts[++lastContext] = SM_ID;
