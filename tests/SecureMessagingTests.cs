@@ -100,6 +100,11 @@ secret = secret-3
             Assert.Equal(8, first.ID3F02);
             Assert.Equal(second.SM_ID, factory.GetModuleById(second.SM_ID).SM_ID);
             Assert.Null(factory.GetModuleById(12345));
+            Assert.Equal("SAM A", Assert.IsType<SAMSecureMessagingModule>(factory.GetModuleById(first.SM_ID)).SamReaderName);
+
+            factory.GetAvailableModule(1);
+            Assert.Equal(1, factory.DiscoverSecureMessagingModules(true, 1, Encoding.UTF8.GetBytes("9999")));
+            Assert.Equal("SAM C", Assert.IsType<SAMSecureMessagingModule>(factory.GetAvailableModule(1)).SamReaderName);
         }
 
         [Fact]

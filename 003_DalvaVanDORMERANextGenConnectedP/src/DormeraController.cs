@@ -302,6 +302,7 @@ namespace DalvaVan.DORMERA.NextGenConnectedProgram.CredentialValidation.Controll
             catch (MiddlewareException e)
             {
                 _log.Error(e);
+                Console.WriteLine(e.Message);
 
             }
         }
@@ -342,6 +343,7 @@ namespace DalvaVan.DORMERA.NextGenConnectedProgram.CredentialValidation.Controll
             catch (MiddlewareException e)
             {
                 _log.Error(e);
+                Console.WriteLine(e.Message);
             }
         }
 

@@ -266,8 +266,8 @@ namespace RalreLia.AE.SM.Modules
                 {
                     // Round robin: with three modules and lastIndex at -1, successive calls return
                     // copies of entries 0, 1 and 2. lastIndex is then 2, so it is reset to -1 and
-                    // entry 0 comes next.
-                    if (lastIndex == (genericSecureMessagingModules.Count - 1))
+                    // entry 0 comes next; so it is too when a rediscovery left fewer modules.
+                    if (lastIndex >= (genericSecureMessagingModules.Count - 1))
                     {
                         lastIndex = -1;
                     }

@@ -240,9 +240,8 @@ namespace RalreLia.AE.SM.Modules
         /// <returns>Cyphered PIN</returns>
         public byte[] GenerateFamilyBookCipheredPIN(int Context, int RefId_Pin1, int RefId_Key1, byte[] CSN, byte[] SM_Challenge, byte[] CardCryptogram)
         {
-            // Calls the same base GenerateCipheredPIN as GenerateCipheredPIN does, so for equal
-            // arguments both methods return the same result.
-            byte[] encpinData = base.GenerateCipheredPIN(Context, RefId_Pin1, RefId_Key1, CSN, SM_Challenge, CardCryptogram);
+            // Forwards to the base family book routine and returns its ciphered PIN.
+            byte[] encpinData = base.GenerateFamilyBookCipheredPIN(Context, RefId_Pin1, RefId_Key1, CSN, SM_Challenge, CardCryptogram);
             return encpinData;
         }
     }

@@ -70,6 +70,7 @@ namespace RalreLia.AE.SM.Transactions
 
         public byte[] MocMutualAuthentication(byte[] CSN, byte[] RNDICC, byte[] SNICC)
         {
+            CloseSMContexts();
             Context = (int)module.OpenContext();
             ContextExt = (int)module.OpenContext();
             RalreLia.AE.SM.Common.Terminal terminalData = module.MocMutualAuthentication(Context, ContextExt, module.MOAUTU01, module.MOMACU01, CSN, RNDICC, SNICC);
@@ -132,10 +133,12 @@ namespace RalreLia.AE.SM.Transactions
             if (Context >= 0)
             {
                 module.CloseContext(Context);
+                Context = -1;
             }
             if (ContextExt >= 0)
             {
                 module.CloseContext(ContextExt);
+                ContextExt = -1;
             }
 
             return 0;
@@ -270,6 +273,7 @@ namespace RalreLia.AE.SM.Transactions
 
         public byte[] PkiMutualAuthentication(byte[] CSN, byte[] RNDICC, byte[] SNICC)
         {
+            CloseSMContexts();
             Context = (int)module.OpenContext();
             ContextExt = (int)module.OpenContext();
             RalreLia.AE.SM.Common.Terminal terminalData = module.PkiMutualAuthentication(Context, ContextExt, module.PKAUTU01, module.PKMACU01, CSN, RNDICC, SNICC);
