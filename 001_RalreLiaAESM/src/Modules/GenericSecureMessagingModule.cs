@@ -131,18 +131,18 @@ namespace RalreLia.AE.SM.Modules
                     
                 } else if (type == 2)
                 {
-                    ID__P101 = 6;
-                    ID__K101 = 4;
+                    ID__P101 = PIN1;
+                    ID__K101 = KPIN1_L;
 
-                    MOAUTU01 = 2;
-                    MOMACU01 = 0;
-                    PKAUTU01 = 9;
-                    PKMACU01 = 11;
-                    PKAPIN = 13;
-                    ID3F02 = 7;
+                    MOAUTU01 = AUTH_KEY_L;
+                    MOMACU01 = MAC_KEY_L;
+                    PKAUTU01 = PKI_AUTH_KEY_L;
+                    PKMACU01 = PKI_MAC_KEY_L;
+                    PKAPIN = ADMINPIN_KEY_L;
+                    ID3F02 = MPCOS_AUTH_KEY_L;
 
-                    ID_KFB = 15;//FB__K101
-                    ID_PFB = 17;//FB__P101
+                    ID_KFB = FB__K101_L;
+                    ID_PFB = FB__P101;
                 }
 
                 return 0;
