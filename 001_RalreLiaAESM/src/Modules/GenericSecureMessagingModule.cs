@@ -327,7 +327,7 @@ namespace RalreLia.AE.SM.Modules
 
             lock (_locker)
             {
-                IDResult result = IDCardWrapper.SM_PKI_GenerateSessionKeys(SM_ID, Context, ContextExt, CardCryptogram, Kauth, Kmac, TRND, IFDRND, out session);
+                IDCardWrapper.SM_PKI_GenerateSessionKeys(SM_ID, Context, ContextExt, CardCryptogram, Kauth, Kmac, TRND, IFDRND, out session);
             }            
 
             return session;

@@ -109,59 +109,50 @@ namespace RalreLia.AE.SM.Modules
         /// </summary>
         /// <param name="RefId">Id of the requested certificate</param>
         /// <returns></returns>
-        public byte[] LoadRefIdInfo(int RefId)
+        public new byte[] LoadRefIdInfo(int RefId)
         {
             // Like the other card operations below, passes its argument to the base implementation
             // and returns the result unchanged.
-            byte[] localBlock = base.LoadRefIdInfo(RefId);
-            return localBlock;
-
+            return base.LoadRefIdInfo(RefId);
         }
         /// <summary>
         /// This method loads the indexes of all personalized certificates
         /// </summary>
         /// <returns>Indexes of certificates</returns>
-        public byte[] LoadRefIds()
+        public new byte[] LoadRefIds()
         {
             // Adds nothing to the base result; the index bytes are returned as they come.
-            byte[] localBlock = base.LoadRefIds();
-            return localBlock;
-
+            return base.LoadRefIds();
         }
         /// <summary>
         /// This method initializes personalization data for a  given PIN
         /// </summary>
         /// <param name="PIN">PIN or pcscReaderName</param>
         /// <returns>Response code</returns>
-        public long Init(byte[] PIN)
+        public new long Init(byte[] PIN)
         {
             // Returns the base class's response code as it is.
-            long rv = base.Init(PIN);
-            return rv;
-
+            return base.Init(PIN);
         }
         /// <summary>
         /// This method opens a context with the SAM card
         /// </summary>
         /// <returns>Response code</returns>
-        public long OpenContext()
+        public override long OpenContext()
         {
             // Opens the context through the base class and returns its response code unchanged.
-            long rv = base.OpenContext();
-            return rv;
+            return base.OpenContext();
         }
         /// <summary>
         /// This method closes a context. It also cleares the session parameters associated with the context .
         /// </summary>
         /// <param name="Context">Context of the session</param>
         /// <returns>Response code</returns>
-        public long CloseContext(int Context)
+        public override long CloseContext(int Context)
         {
             // Clearing the session parameters is left to the base class; this method only forwards
             // Context.
-            long retValue = base.CloseContext(Context);
-            return retValue;
-
+            return base.CloseContext(Context);
         }
         /// <summary>
         /// This method generates the session keys. It control authentication with the card also.
@@ -175,12 +166,11 @@ namespace RalreLia.AE.SM.Modules
         /// <param name="Kmac">Base signature key</param>
         /// <param name="TRND">Transaction nonce</param>
         /// <returns>Session signing key</returns>
-        public byte[] MocGenerateSessionKeys(int Context, int ContextExt, byte[] CardCryptogram, byte[] Kauth, byte[] Kmac, byte[] TRND)
+        public override byte[] MocGenerateSessionKeys(int Context, int ContextExt, byte[] CardCryptogram, byte[] Kauth, byte[] Kmac, byte[] TRND)
         {
             // Forwards all six arguments in the same order to the base class and returns the base
             // result as the session signing key.
-            byte[] localBlock = base.MocGenerateSessionKeys(Context, ContextExt, CardCryptogram, Kauth, Kmac, TRND);
-            return localBlock;
+            return base.MocGenerateSessionKeys(Context, ContextExt, CardCryptogram, Kauth, Kmac, TRND);
         }
         /// <summary>
         /// This method mutually authenticates the remote host with the card host.It should always be called after MocGenerateSessionKeys method
@@ -193,23 +183,20 @@ namespace RalreLia.AE.SM.Modules
         /// <param name="RNDICC">Card nonce</param>
         /// <param name="SNICC">Card sequence number</param>
         /// <returns>Returns an object of the type Terminal.</returns>
-        public Common.Terminal MocMutualAuthentication(int Context, int ContextExt, int RefAuthKey, int RefMacKey, byte[] CSN, byte[] RNDICC, byte[] SNICC)
+        public override Common.Terminal MocMutualAuthentication(int Context, int ContextExt, int RefAuthKey, int RefMacKey, byte[] CSN, byte[] RNDICC, byte[] SNICC)
         {
             // The Terminal object is the base class's result, returned without changes.
-            Common.Terminal terminal = base.MocMutualAuthentication(Context, ContextExt, RefAuthKey, RefMacKey, CSN, RNDICC, SNICC);
-            return terminal;
+            return base.MocMutualAuthentication(Context, ContextExt, RefAuthKey, RefMacKey, CSN, RNDICC, SNICC);
         }
         /// <summary>
         /// This method to get a challenge from the  SAM card in order to calculate a  cryptogram
         /// </summary>
         /// <param name="Context">Context of session</param>
         /// <returns></returns>
-        public byte[] GetChallenge(int Context)
+        public override byte[] GetChallenge(int Context)
         {
             // Returns the base class's challenge bytes as they come.
-            byte[] randomData = base.GetChallenge(Context);
-            return randomData;
-
+            return base.GetChallenge(Context);
         }
         /// <summary>
         /// This method computes the cryptogram according to the challenge and generate the crypted PIN
@@ -221,12 +208,11 @@ namespace RalreLia.AE.SM.Modules
         /// <param name="SM_Challenge">SM_Challenge</param>
         /// <param name="CardCryptogram">CardCryptogram</param>
         /// <returns>Cyphered PIN</returns>
-        public byte[] GenerateCipheredPIN(int Context, int RefId_Pin1, int RefId_Key1, byte[] CSN, byte[] SM_Challenge, byte[] CardCryptogram)
+        public override byte[] GenerateCipheredPIN(int Context, int RefId_Pin1, int RefId_Key1, byte[] CSN, byte[] SM_Challenge, byte[] CardCryptogram)
         {
             // Forwards the context, the PIN and key references, the CSN, the challenge and the
             // cryptogram to the base class, and returns its ciphered PIN.
-            byte[] encpinData = base.GenerateCipheredPIN(Context, RefId_Pin1, RefId_Key1, CSN, SM_Challenge, CardCryptogram);
-            return encpinData;
+            return base.GenerateCipheredPIN(Context, RefId_Pin1, RefId_Key1, CSN, SM_Challenge, CardCryptogram);
         }
         /// <summary>
         /// This method computes the cryptogram according to the challenge and generate the crypted family book PIN
@@ -238,11 +224,10 @@ namespace RalreLia.AE.SM.Modules
         /// <param name="SM_Challenge">SM_Challenge</param>
         /// <param name="CardCryptogram">CardCryptogram</param>
         /// <returns>Cyphered PIN</returns>
-        public byte[] GenerateFamilyBookCipheredPIN(int Context, int RefId_Pin1, int RefId_Key1, byte[] CSN, byte[] SM_Challenge, byte[] CardCryptogram)
+        public override byte[] GenerateFamilyBookCipheredPIN(int Context, int RefId_Pin1, int RefId_Key1, byte[] CSN, byte[] SM_Challenge, byte[] CardCryptogram)
         {
             // Forwards to the base family book routine and returns its ciphered PIN.
-            byte[] encpinData = base.GenerateFamilyBookCipheredPIN(Context, RefId_Pin1, RefId_Key1, CSN, SM_Challenge, CardCryptogram);
-            return encpinData;
+            return base.GenerateFamilyBookCipheredPIN(Context, RefId_Pin1, RefId_Key1, CSN, SM_Challenge, CardCryptogram);
         }
     }
 }
