@@ -154,8 +154,7 @@ namespace RalreLia.AE.SM.Modules
                             // this SAM later.
                             _SAMSecureMessagingModule.SamCashedPassword = password;
                             _SAMSecureMessagingModule._contextCounter = _ContextCounterArray[i];
-                            int rv = 0;
-                            rv = _SAMSecureMessagingModule.InitializeModule(password);
+                            int rv = _SAMSecureMessagingModule.InitializeModule(password);
                             // Only SAMs that initialize with E_OK are listed. Example: three
                             // readers, two holding SAM cards of which one fails initialization,
                             // give a returned count of 1.
@@ -202,7 +201,7 @@ namespace RalreLia.AE.SM.Modules
                     PCSCReader _PCSCReader = new PCSCReader();
                     _PCSCReader.ReaderName = ((SAMSecureMessagingModule)module).SamReaderName;
                     _PCSCReader.Connect(readermgt.Context);
-                    ((SAMSecureMessagingModule)module).SM_ID = _PCSCReader.CardHandle;
+                    module.SM_ID = _PCSCReader.CardHandle;
                     ((SAMSecureMessagingModule)module)._contextCounter._numberOfContexts = 0;
                     ((SAMSecureMessagingModule)module)._contextCounter._connectionLost = false;
                     // On success the listed module itself is returned rather than a copy, unlike

@@ -233,7 +233,7 @@ namespace RalreLia.AE.SM.Transactions
             catch (Exception ex)
             {
                 if (ex is MiddlewareException)
-                    throw (MiddlewareException)ex;
+                    throw ex;
 
                 throw new MiddlewareException(ErrorCodes.E_REMOTE_SM_INTERNAL_SERVER_ERROR);
             }
