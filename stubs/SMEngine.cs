@@ -1,5 +1,5 @@
 // Stand-in for the native SM engine (no SAM, SM engine or vendor toolkit can be had here): a
-// software security module per SM_ID, with only the members that 001 calls. SM_ID 2 and 3 are the
+// software security module per SM_ID, with only the members that RalreLia.AE.SM calls. SM_ID 2 and 3 are the
 // software modules, whose "[module]" entries (id, password, secret) are in the readers file; any
 // other SM_ID is the card handle of a connected SAM reader, whose entry holds the SAM's password
 // and secret, and stops answering when that reader loses its card.
